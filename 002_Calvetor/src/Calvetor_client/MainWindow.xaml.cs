@@ -62,7 +62,7 @@ namespace Calvetor_client
         private readonly DispatcherTimer logViewTimer = new() { Interval = TimeSpan.FromSeconds(2) };
         private readonly List<string> queuedLogEntries = [];
         private readonly object queuedLogEntriesLock = new();
-        private readonly ChatPollClient chatPollClient = new();
+        private readonly Chat_poll_client chatPollClient = new();
         private readonly Chat_memory_store chatMemoryStore = new();
         private readonly Outgoing_send_queue outgoingSendQueue = new();
         private readonly CancellationTokenSource shutdownCancellationTokenSource = new();
@@ -292,8 +292,8 @@ namespace Calvetor_client
             Admin_button.Visibility = Visibility.Collapsed;
             soundEngine.bSound_on = The_main_client_config.Flag__sound__on;
             Sound_toggle_button.Icon = The_main_client_config.Flag__sound__on
-                ? Calvetor_left_area_button_icon.Sound
-                : Calvetor_left_area_button_icon.No_sound;
+                ? Calvetor_left_area_button_icon.Sound_on
+                : Calvetor_left_area_button_icon.Sound_off;
         }
 
         /// <summary>
@@ -1055,8 +1055,8 @@ namespace Calvetor_client
             soundEngine.bSound_on = mainClientConfig.Flag__sound__on;
             Base64_json_file.Write__to__relative_path(executableDirectory, "Data/config.cfg", mainClientConfig);
             Sound_toggle_button.Icon = mainClientConfig.Flag__sound__on
-                ? Calvetor_left_area_button_icon.Sound
-                : Calvetor_left_area_button_icon.No_sound;
+                ? Calvetor_left_area_button_icon.Sound_on
+                : Calvetor_left_area_button_icon.Sound_off;
         }
 
         private void Close_button__click(object sender, RoutedEventArgs e)

@@ -3,7 +3,6 @@ using Calvetor.Shared.Chat.Configuration;
 using Calvetor.UI.Components.Confirmation;
 using Microsoft.Win32;
 using Calvetor_client.Client.Networking.Chat;
-using Calvetor.Shared.Chat.Crypto;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -1209,9 +1208,8 @@ public partial class Admin_panel : UserControl
     }
 }
 
-public class Conversation_metadata_view_model
+public partial class Conversation_metadata_view_model
 {
-    public Guid Conversation_guid { get; set; }
     public string Conversation_guid__text => Conversation_guid.ToString();
     public string Date_created__text { get; set; } = "";
     public string Pending_messages__count__text { get; set; } = "";
@@ -1219,21 +1217,6 @@ public class Conversation_metadata_view_model
     public string Client_A__last_sent__date__text { get; set; } = "";
     public string Client_B__pending_message_count__text { get; set; } = "";
     public string Client_B__last_sent__date__text { get; set; } = "";
-
-    public static Conversation_metadata_view_model From__metadata(
-        Calvetor.Shared.Chat.Api.Json.Admin_client__to__server.Command.Conversation__metadata The_metadata)
-    {
-        return new Conversation_metadata_view_model
-        {
-            Conversation_guid = The_metadata.Conversation_guid,
-            Date_created__text = Admin__date__text(The_metadata.Conversation__metadata__date__created),
-            Pending_messages__count__text = The_metadata.Pending_messages__count.ToString(),
-            Client_A__pending_message_count__text = The_metadata.Client_A__pending_message_count.ToString(),
-            Client_A__last_sent__date__text = Admin__date__text(The_metadata.Client_A__last_sent__date),
-            Client_B__pending_message_count__text = The_metadata.Client_B__pending_message_count.ToString(),
-            Client_B__last_sent__date__text = Admin__date__text(The_metadata.Client_B__last_sent__date)
-        };
-    }
 
     private static string Admin__date__text(DateTime? The_date_time_utc)
     {

@@ -2,7 +2,7 @@ using Calvetor.Shared.Chat.Api.Json.Admin_client__to__server.Command;
 
 namespace Calvetor_client.Admin;
 
-public sealed class Conversation_metadata_view_model
+public sealed partial class Conversation_metadata_view_model
 {
     public Guid Conversation_guid { get; set; }
 
@@ -63,6 +63,14 @@ public sealed class Conversation_metadata_view_model
                 .ToLocalTime()
                 .ToString("yyyy-MM-dd HH:mm:ss")
             ?? string.Empty;
+
+        // The admin grid binds the text properties of the other part of this class.
+        The_view_model.Date_created__text = Admin__date__text(The_metadata.Conversation__metadata__date__created);
+        The_view_model.Pending_messages__count__text = The_metadata.Pending_messages__count.ToString();
+        The_view_model.Client_A__pending_message_count__text = The_metadata.Client_A__pending_message_count.ToString();
+        The_view_model.Client_A__last_sent__date__text = Admin__date__text(The_metadata.Client_A__last_sent__date);
+        The_view_model.Client_B__pending_message_count__text = The_metadata.Client_B__pending_message_count.ToString();
+        The_view_model.Client_B__last_sent__date__text = Admin__date__text(The_metadata.Client_B__last_sent__date);
 
         return The_view_model;
     }

@@ -7,6 +7,8 @@ using System.Windows.Media;
 
 namespace Calvetor.UI.Components.Input
 {
+    using Button = System.Windows.Controls.Button;
+
     /// <summary>
     /// Number box with stepper buttons that appear while the pointer is over it or the text box has
     /// keyboard focus, and hide when neither is true.

@@ -1,4 +1,4 @@
-using Calvetor.Shared.Chat.Api.Json;
+using Chat_client__to__server = Calvetor.Shared.Chat.Api.Json.Chat_client__to__server;
 using System.Collections.Generic;
 using System.Linq;
 

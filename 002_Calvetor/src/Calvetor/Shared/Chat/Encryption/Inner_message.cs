@@ -1,4 +1,3 @@
-using Calvetor.Shared.Chat.Enums;
 using System.Text.Json.Serialization;
 
 namespace Calvetor.Shared.Chat.Encryption

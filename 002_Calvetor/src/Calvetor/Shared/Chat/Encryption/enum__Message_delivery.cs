@@ -10,5 +10,7 @@ public enum enum__Message_delivery
     Delivered_to_server,
     Delivered_to_peer,
     Read_by_peer,
-    Failed_to_send
+    Failed_to_send,
+    Created_locally,
+    Queued_for_send
 }

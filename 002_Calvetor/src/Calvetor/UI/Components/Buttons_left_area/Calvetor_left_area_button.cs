@@ -6,6 +6,8 @@ using System.Windows.Media;
 
 namespace Calvetor.UI.Components.Buttons_left_area;
 
+using Button = System.Windows.Controls.Button;
+
 public sealed class Calvetor_left_area_button : Button
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using Calvetor.Backend.Base;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

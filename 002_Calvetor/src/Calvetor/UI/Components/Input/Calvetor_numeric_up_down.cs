@@ -7,6 +7,8 @@ using Media = System.Windows.Media;
 
 namespace Calvetor.UI.Components.Input;
 
+using Button = System.Windows.Controls.Button;
+
 /// <summary>
 /// 暗夜青蓝风格数字上下调整控件；数值直接被用户修改，按钮适合小幅度增减。
 /// </summary>

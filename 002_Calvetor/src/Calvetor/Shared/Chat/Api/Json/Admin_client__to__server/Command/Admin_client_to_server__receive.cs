@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
 using Calvetor.Shared.Chat.Configuration;
 using Calvetor.Shared.Chat.Encryption;
-using Calvetor.Shared.Chat.Enums;
 
 namespace Calvetor.Shared.Chat.Api.Json.Admin_client__to__server.Command
 {

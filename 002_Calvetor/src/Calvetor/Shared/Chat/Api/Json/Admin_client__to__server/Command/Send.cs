@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Calvetor.Shared.Chat.Configuration;
-using Calvetor.Shared.Chat.Enums;
 using Calvetor.Shared.Chat.Encryption;
 
 namespace Calvetor.Shared.Chat.Api.Json.Admin_client__to__server.Command
