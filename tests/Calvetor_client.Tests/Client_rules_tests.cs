@@ -107,14 +107,16 @@ public sealed class Client_rules_tests : IDisposable
     [Fact]
     public void Repository__filters_sorts_migrates_once_and_deletes()
     {
+        // Neither the folders' names nor their creation order match the nickname order.
+        Write_conversation_json("a", new { conversation__guid = Guid.NewGuid(), conversation__client__guid = Guid.NewGuid(), conversation__local_encryption__key = New_key(), Peer__nickname = "Mia", Server__onion_address = "a.onion" });
         Write_conversation_json("b", new { conversation__guid = Guid.NewGuid(), conversation__client__guid = Guid.NewGuid(), conversation__local_encryption__key = New_key(), Peer__nickname = "Zoe", Server__onion_address = "a.onion" });
-        Write_conversation_json("a", new { conversation__guid = Guid.NewGuid(), conversation__client__guid = Guid.NewGuid(), conversation__local_encryption__key = New_key(), Nickname = "Adam", Client__local_tor__port = 9050, Server__onion_address = "a.onion" });
+        Write_conversation_json("c", new { conversation__guid = Guid.NewGuid(), conversation__client__guid = Guid.NewGuid(), conversation__local_encryption__key = New_key(), Nickname = "Adam", Client__local_tor__port = 9050, Server__onion_address = "a.onion" });
         Write_conversation_json("no_address", new { conversation__guid = Guid.NewGuid(), conversation__client__guid = Guid.NewGuid(), conversation__local_encryption__key = New_key(), Peer__nickname = "Kim" });
         var repository = new Conversation_repository(testDirectory);
 
         var conversations = repository.Conversations__load_all();
 
-        Assert.Equal(["Adam", "Zoe"], conversations.Select(The_conversation => The_conversation.ToString()));
+        Assert.Equal(["Adam", "Mia", "Zoe"], conversations.Select(The_conversation => The_conversation.ToString()));
         string rewritten_path = conversations[0].Config_path;
         string rewritten = Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(rewritten_path)));
         Assert.Contains("\"Peer__nickname\": \"Adam\"", rewritten);
@@ -126,7 +128,7 @@ public sealed class Client_rules_tests : IDisposable
 
         repository.Conversations__delete(conversations[0]);
         Assert.False(Directory.Exists(Path.GetDirectoryName(rewritten_path)));
-        Assert.Equal(["Zoe"], repository.Conversations__load_all().Select(The_conversation => The_conversation.ToString()));
+        Assert.Equal(["Mia", "Zoe"], repository.Conversations__load_all().Select(The_conversation => The_conversation.ToString()));
     }
 
     [Fact]

@@ -173,6 +173,17 @@ public sealed class Relay_through_stand_ins_tests(Stand_in_system The_system) : 
         using var tor_client = new Tor_client_service(empty_package, _ => { });
         Assert.False(await tor_client.Tor__client__start_async(Stand_in_system.Free_port(), CancellationToken.None));
 
+        // A Tor that exits at once, here because its port is taken, is reported without waiting
+        // for the bootstrap timeout.
+        string busy_package = The_system.Package__create("busy_port");
+        using var busy_tor_client = new Tor_client_service(busy_package, _ => { });
+        var port_holder = new TcpListener(IPAddress.Loopback, 0);
+        port_holder.Start();
+        Task<bool> busy_start = busy_tor_client.Tor__client__start_async(((IPEndPoint)port_holder.LocalEndpoint).Port, CancellationToken.None);
+        Assert.Same(busy_start, await Task.WhenAny(busy_start, Task.Delay(TimeSpan.FromSeconds(30))));
+        Assert.False(await busy_start);
+        port_holder.Stop();
+
         // An onion name that no service stands behind is refused by Tor, and the call gives up.
         await Assert.ThrowsAsync<InvalidOperationException>(() => chatPollClient.Chat__send__and__receive_async(
             new string('b', 56) + ".onion", The_system.Client_tor_port, true, [], null, CancellationToken.None));
