@@ -108,7 +108,7 @@ public sealed class Relay
         if (!Document.RootElement.TryGetProperty(nameof(Poll.Transport__chunk__send.Transport__session_guid), out _))
         {
             Poll.Send Send = JsonSerializer.Deserialize<Poll.Send>(The_body)!;
-            Conversation_result Result = Conversation__poll(
+            Poll.Send__and__receive__conversation_result Result = Conversation__poll(
                 Send.Conversation_guid,
                 Send.Client_guid,
                 Send.Message is null ? [] : [Send.Message],
@@ -121,7 +121,7 @@ public sealed class Relay
                 Flag__conversation_does_not_exists = Result.Flag__conversation_does_not_exists,
                 Flag__history__deleted = Result.Flag__history__deleted,
                 Flag__peer_online = Result.Flag__peer_online,
-                Message_delivery__from_this_client_to_peer = Result.Message_delivery,
+                Message_delivery__from_this_client_to_peer = Result.Message_delivery__from_this_client_to_peer,
                 Messages = Result.Messages
             };
         }
@@ -221,29 +221,19 @@ public sealed class Relay
                 State.Handed_out[Client_index].Clear();
             }
 
-            Conversation_result Result = Conversation__poll(
+            Reply.Conversations.Add(Conversation__poll(
                 Conversation.Conversation_guid,
                 Conversation.Client_guid,
                 Conversation.Messages_to_send,
                 Conversation.Flag__delete__history,
                 Conversation.Flag__conversation__has_been_opened,
-                true);
-            Reply.Conversations.Add(new Poll.Send__and__receive__conversation_result
-            {
-                Conversation_guid = Conversation.Conversation_guid,
-                Flag__success = Result.Flag__success,
-                Flag__conversation_does_not_exists = Result.Flag__conversation_does_not_exists,
-                Flag__history__deleted = Result.Flag__history__deleted,
-                Flag__peer_online = Result.Flag__peer_online,
-                Message_delivery__from_this_client_to_peer = Result.Message_delivery,
-                Messages = Result.Messages
-            });
+                true));
         }
 
         return Reply;
     }
 
-    private Conversation_result Conversation__poll(
+    private Poll.Send__and__receive__conversation_result Conversation__poll(
         Guid The_conversation_guid,
         Guid The_client_guid,
         List<Poll.Message> The_messages_to_send,
@@ -255,14 +245,14 @@ public sealed class Relay
         {
             if (!conversations.TryGetValue(The_conversation_guid, out Conversation_state? State))
             {
-                return new Conversation_result { Flag__conversation_does_not_exists = true };
+                return new Poll.Send__and__receive__conversation_result { Conversation_guid = The_conversation_guid, Flag__conversation_does_not_exists = true };
             }
 
             // The first two clients that call become client A and B; a third one is refused.
             int? Slot = State.Client__index(The_client_guid) ?? Array.IndexOf(State.Clients, Guid.Empty);
             if (Slot is not int Client_index || Client_index < 0)
             {
-                return new Conversation_result();
+                return new Poll.Send__and__receive__conversation_result { Conversation_guid = The_conversation_guid };
             }
 
             int Peer_index = 1 - Client_index;
@@ -299,12 +289,13 @@ public sealed class Relay
                     : (enum__Message_delivery)Math.Max((int)State.Delivery_from[Peer_index], (int)enum__Message_delivery.Delivered_to_peer);
             }
 
-            return new Conversation_result
+            return new Poll.Send__and__receive__conversation_result
             {
+                Conversation_guid = The_conversation_guid,
                 Flag__success = true,
                 Flag__history__deleted = Flag__delete__history,
                 Flag__peer_online = DateTime.UtcNow - State.Last_call_utc[Peer_index] < Peer_online_window,
-                Message_delivery = State.Delivery_from[Client_index],
+                Message_delivery__from_this_client_to_peer = State.Delivery_from[Client_index],
                 Messages = Handed_messages
             };
         }
@@ -313,16 +304,6 @@ public sealed class Relay
     private string Metadata__path(Guid The_conversation_guid)
     {
         return Path.Combine(metadataDirectory, $"{The_conversation_guid}.cfg");
-    }
-
-    private sealed class Conversation_result
-    {
-        public bool Flag__success { get; init; }
-        public bool Flag__conversation_does_not_exists { get; init; }
-        public bool Flag__history__deleted { get; init; }
-        public bool Flag__peer_online { get; init; }
-        public enum__Message_delivery Message_delivery { get; init; }
-        public List<Poll.Message> Messages { get; init; } = [];
     }
 
     /// <summary>
