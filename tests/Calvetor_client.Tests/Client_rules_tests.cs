@@ -55,10 +55,11 @@ public sealed class Client_rules_tests : IDisposable
         Guid conversation = Guid.NewGuid();
         var sent = new Chat_memory_message { Flag__local = true, Message_delivery = enum__Message_delivery.Delivered_to_server };
         var read = new Chat_memory_message { Flag__local = true, Message_delivery = enum__Message_delivery.Read_by_peer };
-        var excluded = new Chat_memory_message { Flag__local = true, Message_delivery = enum__Message_delivery.None };
+        var excluded = new Chat_memory_message { Flag__local = true, Message_delivery = enum__Message_delivery.Delivered_to_server };
+        var queued = new Chat_memory_message { Flag__local = true, Message_delivery = enum__Message_delivery.None };
         var failed = new Chat_memory_message { Flag__local = true, Message_delivery = enum__Message_delivery.Failed_to_send };
         var received = new Chat_memory_message { Flag__local = false, Message_delivery = enum__Message_delivery.None };
-        foreach (var message in new[] { sent, read, excluded, failed, received })
+        foreach (var message in new[] { sent, read, excluded, queued, failed, received })
         {
             store.Chat__message__add(conversation, message);
         }
@@ -67,7 +68,8 @@ public sealed class Client_rules_tests : IDisposable
 
         Assert.Equal(enum__Message_delivery.Delivered_to_peer, sent.Message_delivery);
         Assert.Equal(enum__Message_delivery.Read_by_peer, read.Message_delivery);
-        Assert.Equal(enum__Message_delivery.None, excluded.Message_delivery);
+        Assert.Equal(enum__Message_delivery.Delivered_to_server, excluded.Message_delivery);
+        Assert.Equal(enum__Message_delivery.None, queued.Message_delivery);
         Assert.Equal(enum__Message_delivery.Failed_to_send, failed.Message_delivery);
         Assert.Equal(enum__Message_delivery.None, received.Message_delivery);
 

@@ -471,10 +471,12 @@ namespace Calvetor_client
         /// the server's delete-history flag set. The peer removes its copy when it receives that
         /// message.
         /// </summary>
-        private void Calvetor_client__conversation__clear_messages_local_and_remote()
+        private async void Calvetor_client__conversation__clear_messages_local_and_remote()
         {
             if (currentConversationConfig is null)
                 return;
+
+            Guid conversationGuid = currentConversationConfig.conversation__guid;
 
             Message_stack.Children.Clear();
             chatMemoryStore.Chat__messages__clear(currentConversationConfig.conversation__guid);
@@ -483,9 +485,13 @@ namespace Calvetor_client
             Poll.Message clearHistoryMessage = Local_message_crypto.Chat__encrypt_clear_history(clientGuid,
                 ++messageCounter,
                 currentConversationConfig.conversation__local_encryption__key);
-             // Not awaited, so the menu action returns at once. When a poll is already running,
-             // the clear message is not sent.
-             _ = Calvetor_client__poll__receive_async(clearHistoryMessage, true);
+            // The menu action returns at once. A running poll pass would make the send below do
+            // nothing, so it waits for that pass to end. The poll goes to the selected
+            // conversation, so the message is sent only while the cleared one is still selected.
+            while (isPolling && !isClosing)
+                await Task.Delay(TimeSpan.FromMilliseconds(100));
+            if (currentConversationConfig?.conversation__guid == conversationGuid)
+                await Calvetor_client__poll__receive_async(clearHistoryMessage, true);
         }
 
         /// <summary>

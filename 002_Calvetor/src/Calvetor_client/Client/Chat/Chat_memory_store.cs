@@ -86,10 +86,12 @@ public sealed class Chat_memory_store
             foreach (Chat_memory_message conversation_message in conversation_messages)
             {
                 // Excluded messages are compared by reference, because the message class does not
-                // override equality. Messages that were never sent or failed keep their state.
+                // override equality. Messages that were never sent or failed keep their state; a
+                // message still waiting in the send queue is at None.
                 if (!conversation_message.Flag__local
                     || The_messages_to_exclude.Contains(conversation_message)
-                    || conversation_message.Message_delivery is enum__Message_delivery.Created_locally
+                    || conversation_message.Message_delivery is enum__Message_delivery.None
+                        or enum__Message_delivery.Created_locally
                         or enum__Message_delivery.Failed_to_send)
                 {
                     continue;
