@@ -123,9 +123,9 @@ public partial class MainWindow : Window
 			return false;
 		}
 
-		// The names are compared ignoring case because each client folder name is built from the
-		// client name.
-		if (Client_a_name.Equals(Client_b_name, StringComparison.OrdinalIgnoreCase))
+		// The sanitized names are compared ignoring case because each client folder name is built
+		// from them, so "Bob!" and "bob" would share one folder.
+		if (Installer__file_name__sanitize(Client_a_name).Equals(Installer__file_name__sanitize(Client_b_name), StringComparison.OrdinalIgnoreCase))
 		{
 			this.Client_a_name_textbox.Make_textbox_blink_red_for_1_second();
 			this.Client_b_name_textbox.Make_textbox_blink_red_for_1_second();

@@ -263,6 +263,18 @@ namespace Calvetor.UI.Components.Button
             UI__button__apply_content();
         }
 
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs Event_args)
+        {
+            base.OnPropertyChanged(Event_args);
+
+            // A Width that the caller sets replaces the automatic icon width, so later rebuilds
+            // leave it alone.
+            if (Event_args.Property == WidthProperty && !applyingContent)
+            {
+                flag__auto_icon_width_applied = false;
+            }
+        }
+
         private static void UI__button__visual_property_changed(
             DependencyObject Dependency_object,
             DependencyPropertyChangedEventArgs Event_args)
@@ -498,9 +510,23 @@ namespace Calvetor.UI.Components.Button
 
         private void UI__button__apply_content()
         {
-            // With no icon the content is left as set, and WidthMode or the caller governs width.
+            // With no icon the caller's own content is shown, and WidthMode or the caller governs
+            // width; an icon removed at run time gives that content back and drops its icon width.
             if (Icon == Calvetor_button_icon.None)
             {
+                if (flag__auto_icon_width_applied)
+                {
+                    Width = double.NaN;
+                    flag__auto_icon_width_applied = false;
+                }
+
+                if (!ReferenceEquals(Content, originalContent))
+                {
+                    applyingContent = true;
+                    Content = originalContent;
+                    applyingContent = false;
+                }
+
                 return;
             }
 

@@ -31,13 +31,13 @@ namespace Calvetor.UI.Components.Input
             new SolidColorBrush(Color.FromRgb(73, 217, 255));
 
         /// <summary>
-        /// The CLR setter clamps, but SetValue, bindings and styles bypass it, so Value can sit
-        /// outside Minimum..Maximum when set those ways.
+        /// The coercion clamps every write, so SetValue, bindings and styles keep Value inside
+        /// Minimum..Maximum as the CLR setter does.
         /// </summary>
         public static readonly DependencyProperty ValueProperty =
             DependencyProperty.Register(
                 nameof(Value), typeof(int), typeof(Calvetor_numeric_up_down),
-                new PropertyMetadata(0, UI__numeric__value_changed));
+                new PropertyMetadata(0, UI__numeric__value_changed, UI__numeric__value_coerce));
 
         /// <summary>
         /// Changing Minimum or Maximum does not re-clamp the current Value; only the next write
@@ -118,13 +118,17 @@ namespace Calvetor.UI.Components.Input
                 args.Handled = !args.Text.All(char.IsDigit);
             };
             // Applies every edit at once, so typing "150" with Maximum 100 becomes 100 as soon as
-            // the third digit lands.
-            textBox.TextChanged += (_, _) => UI__numeric__commit_text();
+            // the third digit lands; a number below Minimum waits, since more digits may follow.
+            textBox.TextChanged += (_, _) => UI__numeric__commit_text(true);
             textBox.GotKeyboardFocus += (_, _) => UI__numeric__show_buttons(true);
-            // Keeps the buttons visible after focus leaves while the pointer is still over the
-            // control.
+            // Leaving the box clamps a number still below Minimum and shows Value. Keeps the
+            // buttons visible after focus leaves while the pointer is still over the control.
             textBox.LostKeyboardFocus += (_, _) =>
+            {
+                UI__numeric__commit_text(false);
+                UI__numeric__sync_text();
                 UI__numeric__show_buttons(IsMouseOver);
+            };
 
             buttonPanel.Orientation = Orientation.Horizontal;
             buttonPanel.Margin = new Thickness(0, 0, 2, 0);
@@ -178,8 +182,8 @@ namespace Calvetor.UI.Components.Input
         }
 
         /// <summary>
-        /// A new template is built for every button; the hover trigger changes Background on the
-        /// templated Button, and the template binds that into the border.
+        /// A new template is built for every button; the hover trigger sets the border's Background
+        /// itself, because the Button's local Background outranks a trigger on the Button.
         /// </summary>
         private static ControlTemplate UI__numeric__button_template()
         {
@@ -202,7 +206,7 @@ namespace Calvetor.UI.Components.Input
             };
 
             Trigger hover_trigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-            hover_trigger.Setters.Add(new Setter(Control.BackgroundProperty, Background_hover));
+            hover_trigger.Setters.Add(new Setter(Border.BackgroundProperty, Background_hover, "ButtonBorder"));
             template.Triggers.Add(hover_trigger);
 
             return template;
@@ -218,11 +222,20 @@ namespace Calvetor.UI.Components.Input
             control.UI__numeric__sync_text();
         }
 
-        private void UI__numeric__commit_text()
+        private static object UI__numeric__value_coerce(DependencyObject Dependency_object, object Base_value)
+        {
+            Calvetor_numeric_up_down control = (Calvetor_numeric_up_down)Dependency_object;
+            return Math.Clamp((int)Base_value, control.Minimum, control.Maximum);
+        }
+
+        private void UI__numeric__commit_text(bool Flag__typing)
         {
             // Empty or unparsable text, such as an emptied box or digits past int.MaxValue, is
             // ignored and Value is left as it was.
             if (!int.TryParse(textBox.Text.Trim(), out int value)) return;
+            // While typing, a number below Minimum may still grow into range, for example "1" on
+            // the way to "15" with Minimum 10.
+            if (Flag__typing && value < Minimum) return;
 
             int clamped_value = Math.Clamp(value, Minimum, Maximum);
             // When the clamped number equals Value, nothing is set, so no change callback fires
@@ -232,12 +245,17 @@ namespace Calvetor.UI.Components.Input
 
         /// <summary>
         /// Rewriting only on a difference avoids a TextChanged loop and keeps the caret where it is
-        /// when the text already matches.
+        /// when the text already matches; after a rewrite the caret goes to the end, so typing
+        /// goes on after the digits shown, for example "05" becoming "5".
         /// </summary>
         private void UI__numeric__sync_text()
         {
             string new_text = Value.ToString();
-            if (textBox.Text != new_text) textBox.Text = new_text;
+            if (textBox.Text != new_text)
+            {
+                textBox.Text = new_text;
+                textBox.CaretIndex = new_text.Length;
+            }
         }
 
         private void UI__numeric__show_buttons(bool Flag__show)
