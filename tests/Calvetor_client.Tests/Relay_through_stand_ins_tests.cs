@@ -30,6 +30,7 @@ public sealed class Stand_in_system : IDisposable
     public readonly Guid[] Conversation_guids = [Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()];
     public readonly string Client_directory;
     public readonly string Server_onion_address;
+    public readonly int Relay_port = Free_port();
     public readonly int Client_tor_port = Free_port();
     public readonly Tor_client_service Tor_client;
     public readonly bool Flag__tor_started;
@@ -38,12 +39,11 @@ public sealed class Stand_in_system : IDisposable
     public Stand_in_system()
     {
         string server_directory = Package__create("server");
-        int relay_port = Free_port();
-        Server_onion_address = Onion_address__generate(server_directory, relay_port);
+        Server_onion_address = Onion_address__generate(server_directory, Relay_port);
         Base64_json_file.Write__to__relative_path(server_directory, "Config/main.cfg", new Server_config
         {
             Server__name = "Test relay",
-            Server__local_relay_port = relay_port,
+            Server__local_relay_port = Relay_port,
             Onion_address = Server_onion_address,
             Admin__guid = Admin_guid
         });
@@ -59,7 +59,7 @@ public sealed class Stand_in_system : IDisposable
         {
             RedirectStandardOutput = true
         })!;
-        Port__wait_until_open(relay_port);
+        Port__wait_until_open(Relay_port);
 
         Client_directory = Package__create("client");
         Tor_client = new Tor_client_service(Client_directory, _ => { });
@@ -121,7 +121,7 @@ public sealed class Stand_in_system : IDisposable
     /// Runs Tor once with the torrc that the installer writes for a server package, and reads the
     /// hostname it leaves behind.
     /// </summary>
-    private static string Onion_address__generate(string The_server_directory, int The_relay_port)
+    public static string Onion_address__generate(string The_server_directory, int The_relay_port)
     {
         string tor_directory = Path.Combine(The_server_directory, "darknet", "tor");
         string service_directory = Path.Combine(The_server_directory, "darknet", "data", "onion_service");
@@ -253,6 +253,31 @@ public sealed class Relay_through_stand_ins_tests(Stand_in_system The_system) : 
 
         var received = await Send__and__receive_async(config_a.conversation__guid, client_b, []);
         Assert.Equal(Message_type.Clear_history, Local_message_crypto.Chat__decrypt(received.Conversations.Single().Messages.Single(), key).Message_type);
+    }
+
+    [Fact]
+    public async Task Chunk__answered_after_the_client_timeout_is_sent_again()
+    {
+        // Behind its own onion name, a listener leaves the first connection unanswered past the
+        // client's 15 s timeout and pipes every later one to the relay.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        string onion_address = Stand_in_system.Onion_address__generate(The_system.Package__create("slow_server"), ((IPEndPoint)listener.LocalEndpoint).Port);
+        _ = Task.Run(async () =>
+        {
+            using TcpClient unanswered = await listener.AcceptTcpClientAsync();
+            while (true)
+            {
+                TcpClient client = await listener.AcceptTcpClientAsync();
+                var relay = new TcpClient();
+                await relay.ConnectAsync(IPAddress.Loopback, The_system.Relay_port);
+                _ = Task.WhenAny(client.GetStream().CopyToAsync(relay.GetStream()), relay.GetStream().CopyToAsync(client.GetStream()));
+            }
+        });
+
+        var result = await chatPollClient.Chat__send__and__receive_async(onion_address, The_system.Client_tor_port, true, [], null, CancellationToken.None);
+        Assert.True(result.Flag__success);
+        listener.Stop();
     }
 
     [Fact]

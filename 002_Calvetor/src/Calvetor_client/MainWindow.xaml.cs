@@ -1374,6 +1374,13 @@ namespace Calvetor_client
                 Calvetor_client__conversation_config__write(Path.Combine(targetFolder, "config.cfg"), conversationConfig);
 
                 Calvetor_client__ui__load_conversations();
+                // The reload builds new list entries, so the open conversation's entry is found
+                // again; otherwise deleting it would not close it.
+                if (currentConversationListComponent is not null)
+                {
+                    currentConversationListComponent = Calvetor_client__conversation__find_component(currentConversationListComponent.Conversation.Conversation_config.conversation__guid);
+                    currentConversationListComponent?.UI__conversation_item__set_selected(true);
+                }
                 if (conversationConfig.Admin__guid.HasValue)
                     adminDiscovery?.Discover__admin_rights();
             }
@@ -1848,11 +1855,13 @@ namespace Calvetor_client
         /// <summary>
         /// Counts one failed send/receive. The first and second failures in a row each restart Tor.
         /// The third resets the count, sets a five-minute pause, and leaves the restart for when
-        /// the pause ends. Failures during a running restart or while closing are not counted.
+        /// the pause ends. Failures during a running restart or while closing are not counted, nor
+        /// while another server is online: Tor works then, and a restart would only cut it off.
         /// </summary>
         private async Task Calvetor_client__send_receive_failure_policy__handle_failure_async()
         {
-            if (isClosing || bTorRestartInProgress)
+            if (isClosing || bTorRestartInProgress
+                || dictionary__server_connection_status.ContainsValue(enum__server_connection_status.Online))
                 return;
 
             consecutiveSendReceiveFailureCount++;

@@ -368,6 +368,13 @@ public partial class Admin_panel : UserControl
         {
             await Admin__conversation_list__refresh();
         }
+        else
+        {
+            Calvetor_message.Show(
+                Window.GetWindow(this),
+                "Delete conversation failed",
+                $"Server response: {receive.Message_to_admin}");
+        }
     }
 
     private async void Admin_server_combobox__selection_changed(object sender, SelectionChangedEventArgs e)
@@ -489,7 +496,9 @@ public partial class Admin_panel : UserControl
 		Admin_server_access? selected_access =
 			Admin_server_combobox.SelectedItem as Admin_server_access;
 
-		if (selected_access is null)
+		// A new server in full-client mode never contacts the selected one, so it needs none.
+		if (selected_access is null &&
+			!(Create_full_clients_radio?.IsChecked == true && Create_new_server_checkbox?.IsChecked == true))
 		{
 			Calvetor_message.Show(
 				Window.GetWindow(this),
@@ -567,7 +576,7 @@ public partial class Admin_panel : UserControl
 				conversation_guid,
 				shared_key,
 				client_b_nickname,
-				selected_access.Server__onion_address,
+				selected_access!.Server__onion_address,
 				Client_A__admin_rights_checkbox?.IsChecked == true
 					? selected_access.Admin__guid
 					: null);

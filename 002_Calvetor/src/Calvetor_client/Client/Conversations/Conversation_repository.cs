@@ -51,12 +51,20 @@ public sealed class Conversation_repository(string The_executable_directory)
                 var decodedJson = Encoding.UTF8.GetString(Convert.FromBase64String(encodedJson));
                 var conversationConfig = JsonSerializer.Deserialize<Conversation_config>(decodedJson);
                 // Files that carry old fields are rewritten in the current form. Serializing the
-                // current type drops the legacy port property, so the rewrite happens only once.
+                // current type drops the legacy port property, so the rewrite happens only once. A
+                // rewrite that fails, for example on a read-only file, keeps the conversation
+                // listed, and the next load tries again.
                 if (conversationConfig != null &&
                     (Conversations__config__apply_legacy_nickname(conversationConfig, decodedJson) ||
                      Conversations__config__has_legacy_local_tor_port(decodedJson)))
                 {
-                    Conversations__config__write(configPath, conversationConfig);
+                    try
+                    {
+                        Conversations__config__write(configPath, conversationConfig);
+                    }
+                    catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                    {
+                    }
                 }
 
                 // Configs missing a guid, key or onion address are left out of the list but are

@@ -191,6 +191,18 @@ namespace Calvetor.UI.Components.Button
             UI__button__apply_content();
         }
 
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs Event_args)
+        {
+            base.OnPropertyChanged(Event_args);
+
+            // A Width that the caller sets replaces the automatic icon width, so later rebuilds
+            // leave it alone.
+            if (Event_args.Property == WidthProperty && !applyingContent)
+            {
+                flag__auto_icon_width_applied = false;
+            }
+        }
+
         private static void UI__button__visual_property_changed(DependencyObject Dependency_object, DependencyPropertyChangedEventArgs Event_args)
         {
             var The_button = (Calvetor_button)Dependency_object;
@@ -382,8 +394,23 @@ namespace Calvetor.UI.Components.Button
 
         private void UI__button__apply_content()
         {
+            // An icon removed at run time gives the caller's own content back and drops its icon
+            // width.
             if (Icon == Calvetor_button_icon.None)
             {
+                if (flag__auto_icon_width_applied)
+                {
+                    Width = double.NaN;
+                    flag__auto_icon_width_applied = false;
+                }
+
+                if (!ReferenceEquals(Content, originalContent))
+                {
+                    applyingContent = true;
+                    Content = originalContent;
+                    applyingContent = false;
+                }
+
                 return;
             }
 

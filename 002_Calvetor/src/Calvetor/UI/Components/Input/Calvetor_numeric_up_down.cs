@@ -15,15 +15,15 @@ using Button = System.Windows.Controls.Button;
 public sealed class Calvetor_numeric_up_down : Grid
 {
     /// <summary>
-    /// Setting Value through SetValue or a binding skips the clamp in the CLR setter, so the stored
-    /// value can lie outside Minimum..Maximum; only the setter and the text commit clamp.
+    /// The coercion clamps every write, so SetValue and bindings keep Value inside
+    /// Minimum..Maximum as the CLR setter does.
     /// </summary>
     public static readonly DependencyProperty ValueProperty =
         DependencyProperty.Register(
             nameof(Value),
             typeof(int),
             typeof(Calvetor_numeric_up_down),
-            new PropertyMetadata(0, UI__numeric__value_changed)
+            new PropertyMetadata(0, UI__numeric__value_changed, UI__numeric__value_coerce)
         );
 
     /// <summary>
@@ -93,13 +93,19 @@ public sealed class Calvetor_numeric_up_down : Grid
 
         // 只允许数字输入；保持“直接编辑数值”的控件特性。
         textBox.PreviewTextInput += (_, args) => args.Handled = !args.Text.All(char.IsDigit);
-        // Every keystroke commits; a partial entry such as "1" on the way to "15" is clamped at
-        // once, and if Minimum is 10 the text snaps to "10" mid-typing.
-        textBox.TextChanged += (_, _) => UI__numeric__commit_text();
+        // Every keystroke commits, except a partial entry below Minimum, such as "1" on the way to
+        // "15" with Minimum 10, which waits for more digits.
+        textBox.TextChanged += (_, _) => UI__numeric__commit_text(true);
         textBox.GotKeyboardFocus += (_, _) => UI__numeric__show_buttons(true);
-        // Keep the buttons while the pointer is still over the control, so tabbing away does not
-        // hide them under the mouse.
-        textBox.LostKeyboardFocus += (_, _) => UI__numeric__show_buttons(IsMouseOver);
+        // Leaving the box clamps a number still below Minimum and shows Value. Keep the buttons
+        // while the pointer is still over the control, so tabbing away does not hide them under
+        // the mouse.
+        textBox.LostKeyboardFocus += (_, _) =>
+        {
+            UI__numeric__commit_text(false);
+            UI__numeric__sync_text();
+            UI__numeric__show_buttons(IsMouseOver);
+        };
 
         buttonPanel.Orientation = Orientation.Horizontal;
         buttonPanel.Margin = new Thickness(0, 0, 2, 0);
@@ -204,7 +210,9 @@ public sealed class Calvetor_numeric_up_down : Grid
             Value = true
         };
 
-        hover_trigger.Setters.Add(new Setter(Control.BackgroundProperty, Background_hover));
+        // The border is set by name, because the Button's local Background outranks a trigger on
+        // the Button itself.
+        hover_trigger.Setters.Add(new Setter(Border.BackgroundProperty, Background_hover, "ButtonBorder"));
         template.Triggers.Add(hover_trigger);
 
         return template;
@@ -220,11 +228,18 @@ public sealed class Calvetor_numeric_up_down : Grid
         UI__numeric.UI__numeric__sync_text();
     }
 
-    private void UI__numeric__commit_text()
+    private static object UI__numeric__value_coerce(DependencyObject Dependency_object, object Base_value)
+    {
+        var UI__numeric = (Calvetor_numeric_up_down)Dependency_object;
+        return Math.Clamp((int)Base_value, UI__numeric.Minimum, UI__numeric.Maximum);
+    }
+
+    private void UI__numeric__commit_text(bool Flag__typing)
     {
         // Empty or unparsable text, including a number too large for int, is ignored and the old
-        // Value kept, so the box can show text that differs from Value.
-        if (int.TryParse(textBox.Text.Trim(), out var input_value))
+        // Value kept, so the box can show text that differs from Value. While typing, a number
+        // below Minimum may still grow into range, so it is not committed yet.
+        if (int.TryParse(textBox.Text.Trim(), out var input_value) && !(Flag__typing && input_value < Minimum))
         {
             var clamped_value = Math.Clamp(input_value, Minimum, Maximum);
             if (clamped_value != Value)
@@ -236,9 +251,14 @@ public sealed class Calvetor_numeric_up_down : Grid
     {
         var UI__text = Value.ToString();
 
-        // Skipping an identical write avoids resetting the caret and re-raising TextChanged.
+        // Skipping an identical write avoids resetting the caret and re-raising TextChanged. After
+        // a rewrite the caret goes to the end, so typing goes on after the digits shown, for
+        // example "05" becoming "5".
         if (textBox.Text != UI__text)
+        {
             textBox.Text = UI__text;
+            textBox.CaretIndex = UI__text.Length;
+        }
     }
 
     private void UI__numeric__show_buttons(bool Flag__show)

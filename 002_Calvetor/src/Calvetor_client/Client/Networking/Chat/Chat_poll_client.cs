@@ -233,7 +233,9 @@ public sealed class Chat_poll_client : IDisposable
 
                 lastException = new InvalidOperationException(response.Message_to_client);
             }
-            catch (OperationCanceledException)
+            // Only the caller's own cancellation ends the attempts; the client's timeout also
+            // surfaces as a cancellation and is retried like any other failure.
+            catch (OperationCanceledException) when (The_cancellation_token.IsCancellationRequested)
             {
                 throw;
             }
