@@ -239,7 +239,7 @@ namespace Calvetor.UI.Components.Input
 
             int clamped_value = Math.Clamp(value, Minimum, Maximum);
             // When the clamped number equals Value, nothing is set, so no change callback fires
-            // and the typed text, for example "007", stays as typed.
+            // and the typed text, for example "007", stays as typed until the box loses focus.
             if (clamped_value != Value) Value = clamped_value;
         }
 
