@@ -30,7 +30,7 @@ public partial class MainWindow : Window
 	/// The split line shows only while the grid is wider than 1500 pixels and is collapsed
 	/// otherwise.
 	/// </summary>
-	private void Installer_body_grid__size_changed(object System_object, SizeChangedEventArgs System_size_changed_event_args)
+	private void Installer_body_grid__size_changed(object sender, SizeChangedEventArgs e)
 	{
 		this.Installer_right_split_line.Visibility = this.Installer_body_grid.ActualWidth > 1500 ? Visibility.Visible : Visibility.Collapsed;
 	}
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
 	/// Validation, then the folder choice, then the existence check all run before the button is
 	/// disabled, so an early return never leaves it disabled.
 	/// </summary>
-	private async void Create_button__click(object System_object, RoutedEventArgs System_routed_event_args)
+	private async void Create_button__click(object sender, RoutedEventArgs e)
 	{
 		if (!this.Installer__validate_inputs(out var Server_name, out var Client_a_name, out var Client_b_name))
 		{
@@ -86,9 +86,9 @@ public partial class MainWindow : Window
 				Client_a_name,
 				Client_b_name);
 		}
-		catch (Exception Exception)
+		catch (Exception ex)
 		{
-			Calvetor_message.Show(this, "Create failed", Exception.Message);
+			Calvetor_message.Show(this, "Create failed", ex.Message);
 		}
 		finally
 		{

@@ -45,12 +45,12 @@ namespace Calvetor.UI.Components.Input
 
         private static ControlTemplate UI__radiobutton__create_template()
         {
-            // Despite the variable name, the root panel is a horizontal StackPanel, so the circle
-            // and the content sit side by side.
-            FrameworkElementFactory grid =
+            // The root panel is a horizontal StackPanel, so the circle and the content sit side by
+            // side.
+            FrameworkElementFactory panel =
                 new FrameworkElementFactory(typeof(StackPanel));
-            grid.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
-            grid.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            panel.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
 
             FrameworkElementFactory outer =
                 new FrameworkElementFactory(typeof(Border));
@@ -83,12 +83,12 @@ namespace Calvetor.UI.Components.Input
             // Lets an underscore in the content mark an access key, as in the stock template.
             content.SetValue(ContentPresenter.RecognizesAccessKeyProperty, true);
 
-            grid.AppendChild(outer);
-            grid.AppendChild(content);
+            panel.AppendChild(outer);
+            panel.AppendChild(content);
 
             ControlTemplate template = new ControlTemplate(typeof(RadioButton))
             {
-                VisualTree = grid
+                VisualTree = panel
             };
 
             Trigger checked_trigger = new Trigger

@@ -25,10 +25,10 @@ public sealed class Calvetor_shell_header : Border
 
     private static SolidColorBrush UI__shell__brush(byte Red, byte Green, byte Blue)
     {
-        var UI__shell = new SolidColorBrush(Color.FromRgb(Red, Green, Blue));
+        var UI__shell_brush = new SolidColorBrush(Color.FromRgb(Red, Green, Blue));
         // Freezing makes the brush read-only, so one static instance can be shared by every header
         // and used from any thread.
-        UI__shell.Freeze();
-        return UI__shell;
+        UI__shell_brush.Freeze();
+        return UI__shell_brush;
     }
 }
