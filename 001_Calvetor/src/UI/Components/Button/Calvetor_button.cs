@@ -530,11 +530,10 @@ namespace Calvetor.UI.Components.Button
                 return;
             }
 
-            object? currentContent = originalContent;
             // Content counts as present only if its ToString is non-blank; null, an empty string
             // or whitespace all give an icon-only button.
-            bool hasCurrentContent = currentContent is not null &&
-                                     !string.IsNullOrWhiteSpace(currentContent.ToString());
+            bool hasCurrentContent = originalContent is not null &&
+                                     !string.IsNullOrWhiteSpace(originalContent.ToString());
             FrameworkElement iconElement = UI__button__create_icon(Icon);
 
             // applyingContent suppresses OnContentChanged while Content is replaced with the icon
@@ -551,13 +550,11 @@ namespace Calvetor.UI.Components.Button
                     {
                         // Icon-only width: Grid gives 22, Custom uses Height (34 if Height is
                         // NaN), and any other size gives 46.
-                        double iconWidth = Size == Calvetor_button_size.Grid
+                        Width = Size == Calvetor_button_size.Grid
                             ? 22
                             : Size == Calvetor_button_size.Custom
                                 ? double.IsNaN(Height) ? 34 : Height
                                 : 46;
-
-                        Width = iconWidth;
                         flag__auto_icon_width_applied = true;
                     }
 
@@ -583,7 +580,7 @@ namespace Calvetor.UI.Components.Button
                 panel.Children.Add(iconElement);
                 panel.Children.Add(new TextBlock
                 {
-                    Text = currentContent?.ToString() ?? string.Empty,
+                    Text = originalContent?.ToString() ?? string.Empty,
                     Margin = new Thickness(8, 0, 0, 0),
                     VerticalAlignment = VerticalAlignment.Center,
                     Foreground = Foreground,
