@@ -10,17 +10,3 @@ public enum enum__conversation_display_status
     Peer_offline,
     Peer_online
 }
-
-public enum enum__conversation_peer_status
-{
-    Checking,
-    Online,
-    Offline
-}
-
-public enum enum__server_connection_status
-{
-    Checking,
-    Online,
-    Offline
-}
