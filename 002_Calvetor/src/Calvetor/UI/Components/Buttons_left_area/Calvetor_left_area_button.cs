@@ -154,7 +154,7 @@ public sealed class Calvetor_left_area_button : Button
         // NaN leaves the width to layout, and together with Stretch below a wide button fills its
         // panel. A square button is fixed at 42 x 42.
         Width = Is_square ? 42 : double.NaN;
-        Height = Is_square ? 42 : 42;
+        Height = 42;
 
         HorizontalAlignment = Is_square
             ? HorizontalAlignment.Left
@@ -237,7 +237,7 @@ public sealed class Calvetor_left_area_button : Button
         // named "ButtonBorder". The setter takes precedence over the template binding while the
         // trigger is active, and the binding returns when the condition clears. The target name
         // must match Border_factory.Name.
-        MultiTrigger Trigger_1 =
+        MultiTrigger Hover_trigger__Blue_O__Blue_O =
             new()
         {
             Conditions =
@@ -256,7 +256,7 @@ public sealed class Calvetor_left_area_button : Button
             }
         };
 
-        MultiTrigger Trigger_2 =
+        MultiTrigger Hover_trigger__Red_O__Red_O =
             new()
         {
             Conditions =
@@ -279,7 +279,7 @@ public sealed class Calvetor_left_area_button : Button
             }
         };
 
-        MultiTrigger Trigger_3 =
+        MultiTrigger Hover_trigger__Blue_R__Blue_R =
             new()
         {
             Conditions =
@@ -302,7 +302,7 @@ public sealed class Calvetor_left_area_button : Button
             }
         };
 
-        MultiTrigger Trigger_4 =
+        MultiTrigger Hover_trigger__Red_R__Red_R =
             new()
         {
             Conditions =
@@ -328,7 +328,7 @@ public sealed class Calvetor_left_area_button : Button
         // Blue_O__Red_O rests in the blue scheme, because apply_visual_state passes false and the
         // switch falls through to Blue_O. Only this hover trigger and the pressed trigger below
         // turn it red.
-        MultiTrigger Trigger_5 =
+        MultiTrigger Hover_trigger__Blue_O__Red_O =
             new()
         {
             Conditions =
@@ -353,7 +353,7 @@ public sealed class Calvetor_left_area_button : Button
 
         // For Blue_O__Blue_O the hover and pressed triggers change only the background, so the
         // border stays the Border_normal brush from apply_visual_state.
-        MultiTrigger Trigger_6 =
+        MultiTrigger Pressed_trigger__Blue_O__Blue_O =
             new()
         {
             Conditions =
@@ -372,7 +372,7 @@ public sealed class Calvetor_left_area_button : Button
             }
         };
 
-        MultiTrigger Trigger_7 =
+        MultiTrigger Pressed_trigger__Red_O__Red_O =
             new()
         {
             Conditions =
@@ -395,7 +395,7 @@ public sealed class Calvetor_left_area_button : Button
             }
         };
 
-        MultiTrigger Trigger_8 =
+        MultiTrigger Pressed_trigger__Blue_R__Blue_R =
             new()
         {
             Conditions =
@@ -418,7 +418,7 @@ public sealed class Calvetor_left_area_button : Button
             }
         };
 
-        MultiTrigger Trigger_9 =
+        MultiTrigger Pressed_trigger__Red_R__Red_R =
             new()
         {
             Conditions =
@@ -441,7 +441,7 @@ public sealed class Calvetor_left_area_button : Button
             }
         };
 
-        MultiTrigger Trigger_10 =
+        MultiTrigger Pressed_trigger__Blue_O__Red_O =
             new()
         {
             Conditions =
@@ -467,16 +467,16 @@ public sealed class Calvetor_left_area_button : Button
         // Pressed triggers are added after hover triggers, so when both IsMouseOver and IsPressed
         // are true the later pressed setters win on the same Border properties. Reordering these
         // adds would make a pressed button show its hover colours.
-        Template.Triggers.Add(Trigger_1);
-        Template.Triggers.Add(Trigger_2);
-        Template.Triggers.Add(Trigger_3);
-        Template.Triggers.Add(Trigger_4);
-        Template.Triggers.Add(Trigger_5);
-        Template.Triggers.Add(Trigger_6);
-        Template.Triggers.Add(Trigger_7);
-        Template.Triggers.Add(Trigger_8);
-        Template.Triggers.Add(Trigger_9);
-        Template.Triggers.Add(Trigger_10);
+        Template.Triggers.Add(Hover_trigger__Blue_O__Blue_O);
+        Template.Triggers.Add(Hover_trigger__Red_O__Red_O);
+        Template.Triggers.Add(Hover_trigger__Blue_R__Blue_R);
+        Template.Triggers.Add(Hover_trigger__Red_R__Red_R);
+        Template.Triggers.Add(Hover_trigger__Blue_O__Red_O);
+        Template.Triggers.Add(Pressed_trigger__Blue_O__Blue_O);
+        Template.Triggers.Add(Pressed_trigger__Red_O__Red_O);
+        Template.Triggers.Add(Pressed_trigger__Blue_R__Blue_R);
+        Template.Triggers.Add(Pressed_trigger__Red_R__Red_R);
+        Template.Triggers.Add(Pressed_trigger__Blue_O__Red_O);
 
         return Template;
     }
