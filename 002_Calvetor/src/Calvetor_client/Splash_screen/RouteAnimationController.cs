@@ -581,7 +581,7 @@ namespace Calvetor_client.Splash_screen
                 Brush Background,
                 Brush Border_brush)
         {
-            var border =
+            return
                 new Border
                 {
                     Background = Background,
@@ -592,8 +592,6 @@ namespace Calvetor_client.Splash_screen
                     Margin = new Thickness(0, 0, 0, 3),
                     IsHitTestVisible = false,
                 };
-
-            return border;
         }
 
         private static TextBlock
@@ -602,7 +600,7 @@ namespace Calvetor_client.Splash_screen
                 double Font_size,
                 Color Foreground_color)
         {
-            var textBlock =
+            return
                 new TextBlock
                 {
                     Text = Text,
@@ -627,8 +625,6 @@ namespace Calvetor_client.Splash_screen
                             Opacity = 0.8,
                         },
                 };
-
-            return textBlock;
         }
 
         private Shape Animation__line__create(
@@ -643,7 +639,7 @@ namespace Calvetor_client.Splash_screen
 
             // The end point is interpolated from the start by the clamped progress, so the line
             // grows out of the From node.
-            var line =
+            return
                 new Line
                 {
                     X1 = fromX,
@@ -683,8 +679,6 @@ namespace Calvetor_client.Splash_screen
                         },
                     IsHitTestVisible = false,
                 };
-
-            return line;
         }
     }
 }

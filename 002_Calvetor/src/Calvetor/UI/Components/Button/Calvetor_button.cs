@@ -414,8 +414,7 @@ namespace Calvetor.UI.Components.Button
                 return;
             }
 
-            var The_text = originalContent;
-            var Has_text = The_text is not null && !string.IsNullOrWhiteSpace(The_text.ToString());
+            var Has_text = originalContent is not null && !string.IsNullOrWhiteSpace(originalContent.ToString());
             var The_icon = UI__button__create_icon(Icon);
 
             applyingContent = true;
@@ -453,7 +452,7 @@ namespace Calvetor.UI.Components.Button
                 The_panel.Children.Add(The_icon);
                 The_panel.Children.Add(new TextBlock
                 {
-                    Text = The_text?.ToString() ?? string.Empty,
+                    Text = originalContent?.ToString() ?? string.Empty,
                     Margin = new Thickness(8, 0, 0, 0),
                     VerticalAlignment = VerticalAlignment.Center,
                     Foreground = Foreground,

@@ -44,15 +44,13 @@ namespace Calvetor.UI.Components.Buttons_left_area
 
 			// The Viewbox uniformly scales the 32 by 32 drawing down to 25 by 25, so stroke widths
 			// shrink too: a 2.7 stroke renders at about 2.1 (2.7 × 25 / 32).
-			Viewbox The_result = new Viewbox
+			return new Viewbox
 			{
 				Width = 25,
 				Height = 25,
 				Child = The_canvas,
 				Stretch = Stretch.Uniform,
 			};
-
-			return The_result;
 		}
 
 		// === Private Method ===
@@ -79,11 +77,10 @@ namespace Calvetor.UI.Components.Buttons_left_area
 				12,
 				The_brush,
 				2.4));
-			Path path = Icon__path(
+			The_canvas.Children.Add(Icon__path(
 				"M 6 28 L 6 25 C 6 20 10 17 16 17 C 20 17 23 18.5 25 21",
 				The_brush,
-				2.4);
-			The_canvas.Children.Add(path);
+				2.4));
 			// The gear is added after the figure so it draws over the shoulder curve in the lower
 			// right.
 			The_canvas.Children.Add(Icon__gear(The_brush));
@@ -144,7 +141,7 @@ namespace Calvetor.UI.Components.Buttons_left_area
 		{
 			// A transparent fill, unlike no fill, makes the shape's interior hit-testable.
 			// Geometry.Parse throws on malformed data every time it is called.
-			Path The_path = new Path
+			return new Path
 			{
 				Data = Geometry.Parse(The_data),
 				Stroke = The_brush,
@@ -154,8 +151,6 @@ namespace Calvetor.UI.Components.Buttons_left_area
 				StrokeLineJoin = PenLineJoin.Round,
 				Fill = Brushes.Transparent,
 			};
-
-			return The_path;
 		}
 
 		private static Line Icon__line(
@@ -166,7 +161,7 @@ namespace Calvetor.UI.Components.Buttons_left_area
 			, Brush The_brush
 			, double The_stroke_thickness = 2.7)
 		{
-			Line The_line = new Line
+			return new Line
 			{
 				X1 = X1,
 				Y1 = Y1,
@@ -177,8 +172,6 @@ namespace Calvetor.UI.Components.Buttons_left_area
 				StrokeStartLineCap = PenLineCap.Round,
 				StrokeEndLineCap = PenLineCap.Round,
 			};
-
-			return The_line;
 		}
 
 		private static Ellipse Icon__ellipse(

@@ -21,7 +21,7 @@ public static class Calvetor_dropdown_menu
     {
         // The template drops the default chrome, so only the border, padding and items panel
         // remain; the drop shadow is off to match.
-        var UI__menu = new ContextMenu
+        return new ContextMenu
         {
             Background = Background_normal,
             BorderBrush = Border_normal,
@@ -30,15 +30,13 @@ public static class Calvetor_dropdown_menu
             HasDropShadow = false,
             Template = UI__dropdown_menu__create_template()
         };
-
-        return UI__menu;
     }
 
     public static MenuItem Create_item(string The_header)
     {
         // These local values override the style setters below; the padding and colors are the same
         // in both, so the style values only show if the locals are cleared.
-        var UI__item = new MenuItem
+        return new MenuItem
         {
             Header = The_header,
             Foreground = Text_normal,
@@ -47,8 +45,6 @@ public static class Calvetor_dropdown_menu
             MinWidth = 150,
             Style = UI__dropdown_menu__item_style()
         };
-
-        return UI__item;
     }
 
     /// <summary>
