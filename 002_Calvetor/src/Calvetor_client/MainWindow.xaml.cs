@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Calvetor.Shared.Chat.Api.Json;
 using Calvetor.Shared.Chat.Configuration;
+using Calvetor.Shared.Chat.Constants;
 using Calvetor.Shared.Chat.Encryption;
 using static Calvetor.UI.Components.Chat.Chat__image_batch_policy;
 using Calvetor.UI.Components.Chat;
@@ -26,6 +27,7 @@ using Calvetor_client.Client.Conversations;
 using Calvetor_client.Client.Images;
 using Calvetor_client.Client.Networking.Chat;
 using Calvetor_client.Client.Networking.Tor;
+using Calvetor_client.Client.Runtime;
 using Calvetor_client.Client.Sound;
 using Calvetor.Shared.Logging;
 using Calvetor.UI.Components.Label;
@@ -1396,7 +1398,7 @@ namespace Calvetor_client
         private static bool Calvetor_client__drag_drop__is_conversation_config_path(string The_path)
         {
             // Compared without case, so ".SCON" is accepted too.
-            return Path.GetExtension(The_path).Equals(".scon", StringComparison.OrdinalIgnoreCase);
+            return Path.GetExtension(The_path).Equals(File_constants.Conversation_config__extension, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -2454,7 +2456,7 @@ namespace Calvetor_client
 
                 // Max(0, …) covers text shorter than the viewport, where extent minus viewport
                 // would be negative.
-                bool flagWasNearBottom = Math.Max(0d, Log_textbox.ExtentHeight - Log_textbox.ViewportHeight) - Log_textbox.VerticalOffset <= 40d;
+                bool flagWasNearBottom = Math.Max(0d, Log_textbox.ExtentHeight - Log_textbox.ViewportHeight) - Log_textbox.VerticalOffset <= Client_log_policy.Auto_scroll_bottom_threshold;
                 double previousVerticalOffset = Log_textbox.VerticalOffset;
                 foreach (string line in queuedLogEntries)
                     Log_textbox.AppendText(line + Environment.NewLine);
@@ -2476,13 +2478,10 @@ namespace Calvetor_client
         /// </summary>
         private void Calvetor_client__log__recycle_text_if_needed()
         {
-            const int Maximum_log_text_length = 1_500_000;
-            const int Target_retained_log_text_length = 1_000_000;
-
-            if (Log_textbox.Text.Length <= Maximum_log_text_length)
+            if (Log_textbox.Text.Length <= Client_log_policy.Maximum_characters_before_recycle)
                 return;
 
-            int windowStart = Math.Max(0, Log_textbox.Text.Length - Target_retained_log_text_length);
+            int windowStart = Math.Max(0, Log_textbox.Text.Length - Client_log_policy.Characters_after_recycle);
             int lineStart = Log_textbox.Text.IndexOf(Environment.NewLine, windowStart, StringComparison.Ordinal);
             // With no newline after the cut point, the text is cut exactly at the window start.
             if (lineStart >= 0)

@@ -1,5 +1,6 @@
 using Command = Calvetor.Shared.Chat.Api.Json.Admin_client__to__server.Command;
 using Calvetor.Shared.Chat.Configuration;
+using Calvetor.Shared.Chat.Constants;
 using Calvetor.UI.Components.Confirmation;
 using Microsoft.Win32;
 using Calvetor_client.Client.Networking.Chat;
@@ -637,10 +638,10 @@ public partial class Admin_panel : UserControl
                     System.Text.Encoding.UTF8,
                     "application/json");
 
-            // Port 65191 is the virtual hidden-service port that the generated torrc maps to the
-            // server's local relay port.
+            // Network_constants.Server__port is the virtual hidden-service port that the generated
+            // torrc maps to the server's local relay port.
             string url =
-                $"http://{The_access.Server__onion_address}:65191/admin";
+                $"http://{The_access.Server__onion_address}:{Network_constants.Server__port}/admin";
 
             using HttpResponseMessage response =
                 await http_client.PostAsync(url, content);
@@ -819,7 +820,7 @@ public partial class Admin_panel : UserControl
         return
             $"Client_conversation___{Admin__file_name__sanitize(The_server_name)}___" +
             $"{Admin__file_name__sanitize(The_importing_client_name)}_imports__to_talk_to__" +
-            $"{Admin__file_name__sanitize(The_peer_name)}.scon";
+            $"{Admin__file_name__sanitize(The_peer_name)}{File_constants.Conversation_config__extension}";
     }
 
     private string Admin__server_name_for_client_package__get()
@@ -1027,7 +1028,7 @@ public partial class Admin_panel : UserControl
 			"",
 			$"HiddenServiceDir {Admin__torrc__path__quote(hidden_service_directory)}",
 			"HiddenServiceVersion 3",
-			$"HiddenServicePort 65191 127.0.0.1:{The_server_local_relay_port}",
+			$"HiddenServicePort {Network_constants.Server__port} 127.0.0.1:{The_server_local_relay_port}",
 			"",
 			"SocksPort 0",
 			""

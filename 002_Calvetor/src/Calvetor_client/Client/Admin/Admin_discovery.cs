@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Calvetor.Shared.Chat.Configuration;
+using Calvetor.Shared.Chat.Constants;
 using Calvetor_client.Admin;
 using Calvetor_client.Client.Conversations;
 using Calvetor_client.Client.Networking.Chat;
@@ -250,8 +251,9 @@ namespace Calvetor_client.Client.Admin;
                     Json_options
                 );
                 using var content = new StringContent(request_json, Encoding.UTF8, "application/json");
-                // The admin endpoint is always on port 65191 over plain HTTP to the onion address.
-                var requestUri = "http://" + The_server_onion_address + ":65191/admin";
+                // The admin endpoint is always on the onion service port over plain HTTP to the
+                // onion address.
+                var requestUri = "http://" + The_server_onion_address + ":" + Network_constants.Server__port + "/admin";
 
                 using var response = await httpClient.PostAsync(requestUri, content, timeoutCancellation.Token);
                 var response_json = await response.Content.ReadAsStringAsync(timeoutCancellation.Token);

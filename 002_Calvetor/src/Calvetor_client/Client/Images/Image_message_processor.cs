@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Calvetor.Shared.Chat.Constants;
 
 namespace Calvetor_client.Client.Images;
 
@@ -9,7 +10,6 @@ public static class Image_message_processor
     private const int Jpeg_quality_initial = 100;
     private const int Jpeg_quality_minimum = 50;
     private const int Jpeg_quality_step = 5;
-    private const int Maximum_image_byte_count = 2 * 1024 * 1024;
     private const int Maximum_image_side_pixel_count = 3000;
 
     public static byte[] Images__prepare_jpg_message(string The_image_path)
@@ -42,7 +42,7 @@ public static class Image_message_processor
         for (var quality = Jpeg_quality_initial; quality >= Jpeg_quality_minimum; quality -= Jpeg_quality_step)
         {
             var jpg_bytes = Images__encode_jpg(working_source, quality);
-            if (jpg_bytes.Length <= Maximum_image_byte_count)
+            if (jpg_bytes.Length <= Client_constants.Max__image_message__bytes)
             {
                 return jpg_bytes;
             }

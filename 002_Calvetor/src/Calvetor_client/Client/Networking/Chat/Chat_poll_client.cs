@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text.Json;
 using Calvetor.Shared.Chat.Api.Json.Chat_client__to__server.Poll;
 using Calvetor.Shared.Chat.Configuration;
+using Calvetor.Shared.Chat.Constants;
 
 namespace Calvetor_client.Client.Networking.Chat;
 
@@ -36,7 +37,7 @@ public sealed class Chat_poll_client : IDisposable
         using var content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
         
         var onion_address = The_conversation_config.Server__onion_address.Trim();
-        var url = "http://" + onion_address + ":65191/poll";
+        var url = "http://" + onion_address + ":" + Network_constants.Server__port + "/poll";
 
         // A new client and handler are built for each call and disposed when it returns.
         using var httpClient = Chat__create_tor_http_client(The_client_local_tor_port);
@@ -73,7 +74,7 @@ public sealed class Chat_poll_client : IDisposable
             Conversations = Conversations
         };
         var onion_address = Server__onion_address.Trim();
-        var url = "http://" + onion_address + ":65191/poll";
+        var url = "http://" + onion_address + ":" + Network_constants.Server__port + "/poll";
         using var httpClient = Chat__create_tor_http_client(The_client_local_tor_port);
         var requestBytes = System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(sendPayload, Json_options));
         var transportSessionGuid = Guid.NewGuid();
@@ -90,7 +91,7 @@ public sealed class Chat_poll_client : IDisposable
         {
             // The last chunk may be shorter than 256 KB. An empty payload still makes one pass,
             // sending one empty chunk flagged as last, because the loop is do-while.
-            var chunkLength = Math.Min(UploadChunkByteCount, requestBytes.Length - offset);
+            var chunkLength = Math.Min(Network_constants.Max__transport_chunk__bytes, requestBytes.Length - offset);
             var chunkPayload = new byte[chunkLength];
             Array.Copy(requestBytes, offset, chunkPayload, 0, chunkLength);
             offset += chunkLength;
@@ -133,7 +134,6 @@ public sealed class Chat_poll_client : IDisposable
         return response;
     }
 
-    private const int UploadChunkByteCount = 256 * 1024;
     private const int TransportMaximumAttempts = 3;
 
     private static async Task<byte[]> Chat__read_transport_response_bytes_async(
