@@ -193,9 +193,9 @@ namespace Calvetor_client
         {
             // Creates the data, chat and Tor folders below the executable folder. CreateDirectory
             // does nothing for folders that already exist.
-            string[] flds = ["Data", Path.Combine("Data", "Chats"), Path.Combine("darknet", "tor"), Path.Combine("darknet", "data")];
-            foreach (string fld in flds)
-                Directory.CreateDirectory(Path.Combine(The_executable_directory, fld));
+            string[] folders = ["Data", Path.Combine("Data", "Chats"), Path.Combine("darknet", "tor"), Path.Combine("darknet", "data")];
+            foreach (string folder in folders)
+                Directory.CreateDirectory(Path.Combine(The_executable_directory, folder));
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace Calvetor_client
             bool configAlreadyExisted = File.Exists(configPath);
             bool hasLocalTorPort = false;
             bool writeConfig = false;
-            Main_client_config  cfg = Base64_json_file.Read__from__relative_path<Main_client_config>(The_executable_directory,
+            Main_client_config config = Base64_json_file.Read__from__relative_path<Main_client_config>(The_executable_directory,
                 "Data/config.cfg");
 
             if (configAlreadyExisted)
@@ -235,22 +235,22 @@ namespace Calvetor_client
                 int? legacyLocalTorPort = Calvetor_client__startup__read_legacy_conversation_local_tor_port(The_executable_directory);
                 if (legacyLocalTorPort.HasValue)
                 {
-                    cfg.Client__local_tor__port = legacyLocalTorPort.Value;
+                    config.Client__local_tor__port = legacyLocalTorPort.Value;
                     writeConfig = true;
                 }
             }
 
             // Any config holding 65190, new or old, is moved to 65191 and saved.
-            if (cfg.Client__local_tor__port == 65190)
+            if (config.Client__local_tor__port == 65190)
             {
-                cfg.Client__local_tor__port = 65191;
+                config.Client__local_tor__port = 65191;
                 writeConfig = true;
             }
 
             if ((!configAlreadyExisted || !hasLocalTorPort) || writeConfig )
-                Base64_json_file.Write__to__relative_path(The_executable_directory, "Data/config.cfg", cfg);
+                Base64_json_file.Write__to__relative_path(The_executable_directory, "Data/config.cfg", config);
 
-            return cfg;
+            return config;
         }
 
         /// <summary>

@@ -5,7 +5,7 @@ using Calvetor.Shared.Chat.Configuration;
 
 namespace Calvetor_client.Client.Conversations;
 
-public sealed class Conversation_list_item()
+public sealed class Conversation_list_item
 {
     public Conversation_config Conversation_config { get; set; } = new();
     public string Config_path { get; set; } = string.Empty;

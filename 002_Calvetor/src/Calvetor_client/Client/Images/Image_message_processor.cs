@@ -14,11 +14,10 @@ public static class Image_message_processor
 
     public static byte[] Images__prepare_jpg_message(string The_image_path)
     {
-        var decoder = BitmapFrame.Create(
+        return Images__prepare_jpg_message(BitmapFrame.Create(
             new Uri(The_image_path),
             BitmapCreateOptions.IgnoreColorProfile,
-            BitmapCacheOption.OnLoad);
-        return Images__prepare_jpg_message((BitmapSource)decoder);
+            BitmapCacheOption.OnLoad));
     }
 
     public static byte[] Images__prepare_jpg_message(BitmapSource The_bitmap_source)

@@ -46,15 +46,15 @@ internal static class Chat__clipboard_image_reader
     }
 
     private static bool Try_get_bitmap_from_clipboard_data(
-        object? the_data,
-        out BitmapSource? the_image
+        object? The_data,
+        out BitmapSource? The_image
     )
     {
-        the_image = null;
+        The_image = null;
 
         // Only stream data can be decoded; any other payload type is skipped so the next format
         // can be tried.
-        if (the_data is not Stream data_stream)
+        if (The_data is not Stream data_stream)
         {
             return false;
         }
@@ -77,7 +77,7 @@ internal static class Chat__clipboard_image_reader
             // Freezing lets the bitmap be used from other threads and makes it read-only.
             bitmap.Freeze();
 
-            the_image = bitmap;
+            The_image = bitmap;
             return true;
         }
         catch
@@ -87,10 +87,10 @@ internal static class Chat__clipboard_image_reader
     }
 
     private static BitmapSource Normalize_bitmap_source(
-        BitmapSource the_source
+        BitmapSource The_source
     )
     {
-        BitmapSource normalized_source = the_source;
+        BitmapSource normalized_source = The_source;
 
         // Ensure_visible_alpha assumes 4 bytes per pixel with alpha last, so any other format is
         // converted to Bgra32 first.
@@ -128,14 +128,14 @@ internal static class Chat__clipboard_image_reader
     }
 
     private static BitmapSource Ensure_visible_alpha(
-        BitmapSource the_source
+        BitmapSource The_source
     )
     {
         // Four bytes per pixel; for example, 100 px wide gives a stride of 400.
-        int stride = the_source.PixelWidth * 4;
+        int stride = The_source.PixelWidth * 4;
 
-        byte[] pixels = new byte[stride * the_source.PixelHeight];
-        the_source.CopyPixels(pixels, stride, 0);
+        byte[] pixels = new byte[stride * The_source.PixelHeight];
+        The_source.CopyPixels(pixels, stride, 0);
 
         bool has_non_zero_alpha = false;
         bool has_non_black_color = false;
@@ -152,7 +152,7 @@ internal static class Chat__clipboard_image_reader
         // is black throughout is returned unchanged.
         if (has_non_zero_alpha || !has_non_black_color)
         {
-            return the_source;
+            return The_source;
         }
 
         for (int index = 0; index < pixels.Length; index += 4)
@@ -163,10 +163,10 @@ internal static class Chat__clipboard_image_reader
         }
 
         var visible_source = BitmapSource.Create(
-            the_source.PixelWidth,
-            the_source.PixelHeight,
-            the_source.DpiX,
-            the_source.DpiY,
+            The_source.PixelWidth,
+            The_source.PixelHeight,
+            The_source.DpiX,
+            The_source.DpiY,
             PixelFormats.Bgra32,
             null,
             pixels,

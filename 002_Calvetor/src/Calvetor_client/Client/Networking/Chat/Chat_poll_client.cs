@@ -137,7 +137,7 @@ public sealed class Chat_poll_client : IDisposable
     private const int TransportMaximumAttempts = 3;
 
     private static async Task<byte[]> Chat__read_transport_response_bytes_async(
-        HttpClient the_http_client,
+        HttpClient The_http_client,
         string The_url,
         Transport__chunk__receive The_final_chunk_response,
         Action<int, int>? Receive_progress_updated,
@@ -179,7 +179,7 @@ public sealed class Chat_poll_client : IDisposable
                 Transport__response_session_guid = The_final_chunk_response.Transport__response_session_guid
             };
             var downloadChunkResponse = await Chat__send_transport_chunk_with_retry_async(
-                the_http_client,
+                The_http_client,
                 The_url,
                 downloadChunkRequest,
                 The_cancellation_token);
@@ -209,7 +209,7 @@ public sealed class Chat_poll_client : IDisposable
     }
 
     private static async Task<Transport__chunk__receive> Chat__send_transport_chunk_with_retry_async(
-        HttpClient the_http_client,
+        HttpClient The_http_client,
         string The_url,
         Transport__chunk__send The_transport_chunk,
         CancellationToken The_cancellation_token)
@@ -222,7 +222,7 @@ public sealed class Chat_poll_client : IDisposable
             try
             {
                 var response = await Chat__send_transport_chunk_async(
-                    the_http_client,
+                    The_http_client,
                     The_url,
                     The_transport_chunk,
                     The_cancellation_token);
@@ -252,14 +252,14 @@ public sealed class Chat_poll_client : IDisposable
     }
 
     private static async Task<Transport__chunk__receive> Chat__send_transport_chunk_async(
-        HttpClient the_http_client,
+        HttpClient The_http_client,
         string The_url,
         Transport__chunk__send The_transport_chunk,
         CancellationToken The_cancellation_token)
     {
         var requestBody = JsonSerializer.Serialize(The_transport_chunk, Json_options);
         using var content = new StringContent(requestBody, System.Text.Encoding.UTF8, "application/json");
-        using var response = await the_http_client.PostAsync(The_url, content, The_cancellation_token);
+        using var response = await The_http_client.PostAsync(The_url, content, The_cancellation_token);
         var responseJson = await response.Content.ReadAsStringAsync(The_cancellation_token);
         var transportResponse = JsonSerializer.Deserialize<Transport__chunk__receive>(
             responseJson,
