@@ -41,9 +41,9 @@ public sealed class Calvetor_radiobutton : RadioButton
     /// </summary>
     private static ControlTemplate UI__radiobutton__create_template()
     {
-        var StackPanel = new FrameworkElementFactory(typeof(StackPanel));
-        StackPanel.SetValue(System.Windows.Controls.StackPanel.OrientationProperty, System.Windows.Controls.Orientation.Horizontal);
-        StackPanel.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        var Root_panel = new FrameworkElementFactory(typeof(StackPanel));
+        Root_panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        Root_panel.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
 
         var Outer_circle = new FrameworkElementFactory(typeof(Border));
         Outer_circle.Name = "OuterCircle";
@@ -74,34 +74,34 @@ public sealed class Calvetor_radiobutton : RadioButton
         // button.
         Content_presenter.SetValue(ContentPresenter.RecognizesAccessKeyProperty, true);
 
-        StackPanel.AppendChild(Outer_circle);
-        StackPanel.AppendChild(Content_presenter);
+        Root_panel.AppendChild(Outer_circle);
+        Root_panel.AppendChild(Content_presenter);
 
-        var template_of_control = new ControlTemplate(typeof(RadioButton))
+        var Radio_template = new ControlTemplate(typeof(RadioButton))
         {
-            VisualTree = StackPanel
+            VisualTree = Root_panel
         };
 
-        var trigger_of_checked = new Trigger
+        var Checked_trigger = new Trigger
         {
             Property = ToggleButton.IsCheckedProperty,
             Value = true
         };
         // The target name must match the Name set on the ellipse above; a mismatch throws when the
         // template is applied.
-        trigger_of_checked.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "SelectedDot"));
-        template_of_control.Triggers.Add(trigger_of_checked);
+        Checked_trigger.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "SelectedDot"));
+        Radio_template.Triggers.Add(Checked_trigger);
 
-        var trigger_of_mouse_over = new Trigger
+        var Hover_trigger = new Trigger
         {
             Property = UIElement.IsMouseOverProperty,
             Value = true
         };
         // Hover is measured on the whole control, so pointing at the label text also lightens the
         // circle.
-        trigger_of_mouse_over.Setters.Add(new Setter(Border.BackgroundProperty, Background_hover, "OuterCircle"));
-        template_of_control.Triggers.Add(trigger_of_mouse_over);
+        Hover_trigger.Setters.Add(new Setter(Border.BackgroundProperty, Background_hover, "OuterCircle"));
+        Radio_template.Triggers.Add(Hover_trigger);
 
-        return template_of_control;
+        return Radio_template;
     }
 }
