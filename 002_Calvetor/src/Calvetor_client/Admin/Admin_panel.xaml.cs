@@ -1003,7 +1003,7 @@ public partial class Admin_panel : UserControl
         Directory.CreateDirectory(hidden_service_directory);
 
 		/*
-		### Безопасность ###
+		### Security ###
 		AvoidDiskWrites 1
 		Stops Tor from flushing state/log data to disk too aggressively.
 

@@ -5,7 +5,8 @@ using Media = System.Windows.Media;
 namespace Calvetor.UI.Components.DropDown;
 
 /// <summary>
-/// 暗夜青蓝风格下拉/右键菜单工厂；菜单和菜单项背景算法在这里集中定义。
+/// Builds the dropdown and context menus in the dark cyan theme; the backgrounds of the menu and
+/// its items are all defined here.
 /// </summary>
 public static class Calvetor_dropdown_menu
 {

@@ -10,7 +10,8 @@ namespace Calvetor.UI.Components.Input;
 using Button = System.Windows.Controls.Button;
 
 /// <summary>
-/// 暗夜青蓝风格数字上下调整控件；数值直接被用户修改，按钮适合小幅度增减。
+/// Number box in the dark cyan theme; the number is edited directly, and the buttons suit small
+/// steps up or down.
 /// </summary>
 public sealed class Calvetor_numeric_up_down : Grid
 {
@@ -62,14 +63,14 @@ public sealed class Calvetor_numeric_up_down : Grid
         Margin = new Thickness(4);
         Cursor = Cursors.IBeam;
 
-        // 整体风格和普通输入框保持一致：深空底、青蓝边、悬停变浅。
+        // Looks like the plain text box: dark background, cyan border, lighter on hover.
         outerBorder.Background = Background_normal;
         outerBorder.BorderBrush = Border_normal;
         outerBorder.BorderThickness = new Thickness(1);
 
         var content_grid = new Grid();
 
-        // 文本区尽量吃掉主要宽度，按钮区固定在右侧。
+        // The text area takes most of the width; the button area stays fixed on the right.
         content_grid.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = new GridLength(1, GridUnitType.Star),
@@ -91,7 +92,7 @@ public sealed class Calvetor_numeric_up_down : Grid
         textBox.BorderThickness = new Thickness(0);
         textBox.VerticalContentAlignment = VerticalAlignment.Center;
 
-        // 只允许数字输入；保持“直接编辑数值”的控件特性。
+        // Only digits can be typed, so the box stays a number that is edited directly.
         textBox.PreviewTextInput += (_, args) => args.Handled = !args.Text.All(char.IsDigit);
         // Every keystroke commits, except a partial entry below Minimum, such as "1" on the way to
         // "15" with Minimum 10, which waits for more digits.
@@ -154,7 +155,7 @@ public sealed class Calvetor_numeric_up_down : Grid
     }
 
     /// <summary>
-    /// 创建文本框内部的小按钮，显示 + / - 符号。
+    /// Creates one of the small buttons inside the box, showing + or -.
     /// </summary>
     private Button UI__numeric__create_inner_button(string The_text, int The_delta)
     {
@@ -183,7 +184,7 @@ public sealed class Calvetor_numeric_up_down : Grid
     }
 
     /// <summary>
-    /// 创建 + / - 按钮的模板；悬停时按钮本身变浅。
+    /// Creates the template of the + and - buttons; a button lightens itself on hover.
     /// </summary>
     private static ControlTemplate UI__numeric__button_template()
     {

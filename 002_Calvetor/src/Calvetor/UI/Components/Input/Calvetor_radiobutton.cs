@@ -7,7 +7,8 @@ using Media = System.Windows.Media;
 namespace Calvetor.UI.Components.Input;
 
 /// <summary>
-/// 暗夜青蓝风格单选控件；深空底圆形选择器，悬停变浅，选中显示青蓝圆点。
+/// Radio button in the dark cyan theme: a round selector on a dark background that lightens on
+/// hover and shows a cyan dot when checked.
 /// </summary>
 public sealed class Calvetor_radiobutton : RadioButton
 {
@@ -22,7 +23,7 @@ public sealed class Calvetor_radiobutton : RadioButton
         // Without this the theme style can replace the template and drop the custom circle.
         OverridesDefaultStyle = true;
 
-        // 深空底 + 青蓝边框 + 悬停变浅；选中后在中心显示青蓝圆点。
+        // Dark background, cyan border, lighter on hover; when checked a cyan dot shows in the centre.
         Template = UI__radiobutton__create_template();
     }
 
@@ -37,7 +38,8 @@ public sealed class Calvetor_radiobutton : RadioButton
     private static readonly Media.Brush Dot_normal = new Media.SolidColorBrush(Media.Color.FromRgb(73, 217, 255));
 
     /// <summary>
-    /// 创建单选按钮模板；圆形选择器和文字分开布局，悬停/选中样式都放在模板触发器里。
+    /// Creates the radio button template; the round selector and the text are laid out side by
+    /// side, and the hover and checked looks live in the template triggers.
     /// </summary>
     private static ControlTemplate UI__radiobutton__create_template()
     {

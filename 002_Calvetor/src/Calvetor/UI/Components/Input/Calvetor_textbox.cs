@@ -35,7 +35,7 @@ public sealed class Calvetor_textbox : TextBox
 
         try
         {
-            // 连续闪三次红色
+            // Blinks red three times in a row.
             for (int Index = 0; Index < 3; Index++)
             {
                 Background = Blink_background_red;

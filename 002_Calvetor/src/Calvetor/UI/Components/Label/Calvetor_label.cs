@@ -5,7 +5,8 @@ using Media = System.Windows.Media;
 namespace Calvetor.UI.Components.Label;
 
 /// <summary>
-/// 暗夜青蓝风格标签/标题控件；用于各级标题和普通说明文字。
+/// Label and heading control in the dark cyan theme, used for headings of every level and for
+/// plain descriptive text.
 /// </summary>
 public sealed class Calvetor_label : TextBlock
 {
